@@ -115,3 +115,25 @@ internal static class Engine{
   return false;
  }
 }
+internal sealed class MainWindow:Form{
+ internal readonly ListView List=new ListView{Dock=DockStyle.Fill,View=View.Details,FullRowSelect=true,MultiSelect=false,HideSelection=false};
+ internal readonly Button ScanButton=new Button{Text="סריקה מחדש",AutoSize=true},FixButton=new Button{Text="תיקון",AutoSize=true,Enabled=false};
+ internal MainWindow(){
+  Text="בדיקת התקני USB";RightToLeft=RightToLeft.Yes;RightToLeftLayout=true;Size=new Size(900,420);
+  List.Columns.Add("שם",260);List.Columns.Add("מצב",300);List.Columns.Add("מזהה",300);
+  FlowLayoutPanel bar=new FlowLayoutPanel{Dock=DockStyle.Bottom,AutoSize=true};bar.Controls.AddRange(new Control[]{ScanButton,FixButton});Controls.AddRange(new Control[]{List,bar});
+  Load+=delegate{Safely(Fill);};ScanButton.Click+=delegate{Safely(()=>{Native.Rescan();Fill();});};FixButton.Click+=delegate{Fix();};
+  List.SelectedIndexChanged+=delegate{Pick();};}
+ Device Selected{get{return List.SelectedItems.Count==0?null:(Device)List.SelectedItems[0].Tag;}}
+ void Pick(){string a=Selected==null?"":Engine.ActionFor(Selected);FixButton.Enabled=a!="";
+  FixButton.Text=a=="local-driver"?"התקנת מנהל התקן מקומי":a=="/enable-device"?"הפעלת ההתקן":a=="/restart-device"?"הפעלה מחדש של ההתקן":"תיקון";}
+ void Fill(){List.Items.Clear();foreach(Device d in Native.Scan())List.Items.Add(new ListViewItem(new[]{d.Name,d.State,d.Id}){Tag=d});Pick();}
+ void Fix(){
+  Device d=Selected;Safely(()=>{int r=Engine.Act(d,Engine.ActionFor(d));
+   Tell(r==3010?"התיקון הותקן. יש להפעיל מחדש את המחשב.":r!=0?"התיקון נכשל (קוד "+r+").":Engine.WaitHealthy(d.Id)?"ההתקן תוקן ואומת כפעיל.":"לא ניתן לאמת שההתקן פעיל.");});
+  Safely(Fill);}
+ // The exceptions of Engine and Native carry texts written for the user.
+ void Safely(Action a){try{a();}catch(Exception e) when(e is InvalidOperationException || e is TimeoutException || e is Win32Exception){Tell(e.Message);}}
+ void Tell(string s){MessageBox.Show(this,s,Text,MessageBoxButtons.OK,MessageBoxIcon.Information,MessageBoxDefaultButton.Button1,MessageBoxOptions.RtlReading|MessageBoxOptions.RightAlign);}
+ [STAThread] static void Main(){Application.EnableVisualStyles();Application.Run(new MainWindow());}
+}
