@@ -26,7 +26,8 @@ static int save(void){
  FILE*f=fopen(getenv("DEVICES"),"w");if(!f)return 0;
  for(int r=0;r<rows;r++)for(int c=0;c<COLS;c++)fprintf(f,"%s%c",col[r][c],c<COLS-1?'\t':'\n');
  return fclose(f)==0;}
-static char**row(uint32_t node){return load() && node>=1 && node<=(uint32_t)rows?col[node-1]:0;}
+static char**at(uint32_t node){return node>=1 && node<=(uint32_t)rows?col[node-1]:0;}
+static char**row(uint32_t node){load();return at(node);}
 /* UTF-8 to UTF-16 (the basic plane), NUL included; gives the length it needs, writing at most cap. */
 static size_t wide(const char*s,wchar*w,size_t cap){
  for(size_t n=0;;){unsigned c=(uint8_t)*s++;
@@ -37,8 +38,9 @@ static int same(const wchar*a,const char*b){
  for(int i=0;;i++){wchar x=a[i]<128?tolower(a[i]):a[i],y=w[i]<128?tolower(w[i]):w[i];if(x!=y)return 0;if(!x)return 1;}}
 /* A null ID finds the root. */
 static uint32_t find(const wchar*id){int n=load();for(int r=0;r<n;r++)if(id?same(id,col[r][ID]):!atoi(col[r][PARENT]))return r+1;return 0;}
+/* Fills Info from the tree its caller has just loaded. */
 static int fill(Info*d,uint32_t node){
- unsigned a,b,c,e[8];char**v=row(node);if(!v){errno=(int)0xE000020B;return 0;}memset(d->cls,0,16);d->node=node;
+ unsigned a,b,c,e[8];char**v=at(node);if(!v){errno=(int)0xE000020B;return 0;}memset(d->cls,0,16);d->node=node;
  if(sscanf(v[GUID],"%8x-%4x-%4x-%2x%2x-%2x%2x%2x%2x%2x%2x",&a,&b,&c,e,e+1,e+2,e+3,e+4,e+5,e+6,e+7)==11){
   for(int i=0;i<4;i++)d->cls[i]=a>>8*i;d->cls[4]=b;d->cls[5]=b>>8;d->cls[6]=c;d->cls[7]=c>>8;for(int i=0;i<8;i++)d->cls[8+i]=e[i];}
  return 1;}
