@@ -13,7 +13,7 @@ internal sealed class Device{
  public string Id,Name,Kind,Service,DriverKey;public int Code;public uint Flags;public bool Leaf;
  public bool Known{get{return Code>=0;}}
  /// <summary>
- /// Bit 8 is DN_STARTED, so a zero problem code alone is not enough to count as healthy.
+ /// Flag 8 (0x8) is DN_STARTED, so a zero problem code alone is not enough to count as healthy.
  /// </summary>
  public bool Healthy{get{return Code==0 && (Flags&8)!=0 && !UnknownIdentity;}}
  public bool UnknownIdentity{get{return Id.IndexOf("DEVICE_DESCRIPTOR_FAILURE",StringComparison.OrdinalIgnoreCase)>=0 || Id.IndexOf("VID_0000",StringComparison.OrdinalIgnoreCase)>=0;}}
